@@ -49,6 +49,30 @@ public class MDBWriterTests
 	}
 
 	[Fact]
+	public void WritesLocalsInTheirScopesBlock()
+	{
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll.mdb");
+		PDBWriter writer = new MDBWriter();
+		writer.Init(new PEFile(), path);
+		writer.OpenMethod(0x06000001, new MethodDef("Run", null));
+		writer.OpenScope(0);
+		writer.AddSequencePoint(new SourceFile("a.pas"), 0, 1, 1, 1, 9);
+		writer.OpenScope(2);
+		writer.BindVisLocal("count", 1, new byte[] { 8 }, 2, 6);
+		writer.CloseScope(6);
+		writer.CloseScope(10);
+		writer.CloseMethod();
+		writer.WritePDBFile();
+
+		var run = MonoSymbolFile.ReadSymbolFile(path).GetMethodByToken(0x06000001);
+		var local = run.GetLocals().Single();
+		Assert.Equal("count", local.Name);
+		Assert.Equal(1, local.Index);
+		// A block is read back with its index from 0, a local with its block's index from 1.
+		Assert.Equal(run.GetCodeBlocks().Single(b => b.StartOffset == 2).Index + 1, local.BlockIndex);
+	}
+
+	[Fact]
 	public void RefusesScopesPointsAndLocalsWithNoOpenMethod()
 	{
 		PDBWriter writer = new MDBWriter();

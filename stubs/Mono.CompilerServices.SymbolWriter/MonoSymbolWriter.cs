@@ -73,6 +73,8 @@ namespace Mono.CompilerServices.SymbolWriter
 
 		public void CloseScope(int offset) { writer.CloseScope(offset); }
 
+		public void DefineLocalVariable(int index, string name) { writer.DefineLocalVariable(index, name); }
+
 		// Kept until the method closes: Mono.Cecil's writer wants its points in offset order.
 		public void MarkSequencePoint(int offset, int line, int column)
 		{

@@ -221,7 +221,7 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 		public void BindVisLocal(string name, int index, byte[] signature, int startOffset, int endOffset)
 		{
 			if (currentMethod == null || currentMethod.CurrentScope == null) throw new Exception("No method/scope");
-			currentMethod.CurrentScope.AddLocalVariable(name, signature, startOffset, endOffset);
+			currentMethod.CurrentScope.AddLocalVariable(name, signature, index, endOffset);
 		}
 
 		public BranoMex.Oxygene.PERWAPI.PDB.LocalVarSigType GetVarSigType()
@@ -294,6 +294,11 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 			if (scope == null) return;
 
 			symbolWriter.OpenScope(scope.StartOffset);
+			for (int k = 0; k < scope.LocalVariables.Count; k++)
+			{
+				DebugSymbols.LocalVariableInfo local = (DebugSymbols.LocalVariableInfo)scope.LocalVariables[k];
+				symbolWriter.DefineLocalVariable(local.Index, local.Name);
+			}
 			for (int i = 0; i < scope.SequencePoints.Count; i++)
 			{
 				DebugSymbols.SequencePointInfo point = (DebugSymbols.SequencePointInfo)scope.SequencePoints[i];
