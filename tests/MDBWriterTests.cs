@@ -73,6 +73,22 @@ public class MDBWriterTests
 	}
 
 	[Fact]
+	public void OpenNamespaceDefinesItForItsSourceFile()
+	{
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll.mdb");
+		PDBWriter writer = new MDBWriter();
+		writer.Init(new PEFile(), path);
+		writer.OpenNamespace("Shapes", new SourceFile("shapes.pas"), new string[] { "System" });
+		writer.CloseNamespace();
+		writer.WritePDBFile();
+
+		var unit = MonoSymbolFile.ReadSymbolFile(path).CompileUnits.Single();
+		Assert.Equal("shapes.pas", unit.SourceFile.FileName);
+		Assert.Equal("Shapes", unit.Namespaces.Single().Name);
+		Assert.Equal(new[] { "System" }, unit.Namespaces.Single().UsingClauses);
+	}
+
+	[Fact]
 	public void RefusesScopesPointsAndLocalsWithNoOpenMethod()
 	{
 		PDBWriter writer = new MDBWriter();
