@@ -26,7 +26,7 @@ class Program
 		writer.CloseScope(22);
 		writer.CloseMethod();
 
-		// Geometry.Circle.Area and Geometry.Circle.Scale.
+		// Area and Scale, in namespace Geometry of another source file.
 		writer.OpenMethod(0x06000002, new MethodDef("Area", geometry));
 		writer.OpenScope(0);
 		writer.AddSequencePoint(shapes, 0, 12, 3, 12, 28);
