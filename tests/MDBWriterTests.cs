@@ -31,6 +31,11 @@ public class MDBWriterTests
 		writer.AddSequencePoint(alpha, 0, 5, 1, 5, 9);
 		writer.CloseScope(4);
 		writer.CloseMethod();
+		writer.OpenMethod(0x06000003, new MethodDef("Log", null));
+		writer.OpenScope(0);
+		writer.AddSequencePoint(new SourceFile("beta.pas"), 0, 7, 1, 7, 9);
+		writer.CloseScope(4);
+		writer.CloseMethod();
 		writer.WritePDBFile();
 
 		MonoSymbolFile file = MonoSymbolFile.ReadSymbolFile(path);
@@ -46,6 +51,8 @@ public class MDBWriterTests
 		Assert.Equal(5, main.GetLineNumberTable().LineNumbers.Single().Row);
 		Assert.Equal("Alpha", main.CompileUnit.Namespaces.Single().Name);
 		Assert.Equal(new[] { "System.IO" }, main.CompileUnit.Namespaces.Single().UsingClauses);
+		// A method in no namespace gets none, not the namespace of the method before it.
+		Assert.Equal(0, file.GetMethodByToken(0x06000003).NamespaceID);
 	}
 
 	[Fact]

@@ -324,9 +324,10 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 				method.ResolveSourceFile();
 				if (currentNamespace != method.ScopeNamespace || currentSourceFile != method.DocumentFile)
 				{
-					if (currentNamespace != null) symbolWriter.CloseNamespace();
+					if (currentNamespace != null && currentSourceFile != null) symbolWriter.CloseNamespace();
 					currentNamespace = method.ScopeNamespace;
 					currentSourceFile = method.DocumentFile;
+					namespaceIndex = 0;
 					if (currentNamespace != null && currentSourceFile != null) {
 						namespaceIndex = symbolWriter.DefineNamespace(currentNamespace.Name(), GetSourceFileWrapper(currentSourceFile).Entry, currentNamespace.UsingList(), 0);
 					} 
@@ -335,7 +336,7 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 				if (currentSourceFile != null) WriteMethod(method);
 			}
 
-			if (currentNamespace != null) symbolWriter.CloseNamespace();
+			if (currentNamespace != null && currentSourceFile != null) symbolWriter.CloseNamespace();
 			symbolWriter.WriteSymbolFile(((Adapters.IOutputTarget)this.peFile).GetModuleGuid());
 		}
 	}
