@@ -27,8 +27,9 @@ namespace BranoMex.Oxygene.PERWAPI
 		public string[] UsingList() { return usings; }
 	}
 
-	public class MethodDef : Adapters.MethodNameHolder
+	public class MethodDef
 	{
+		public string MethodName;
 		private Namespace ns;
 
 		public MethodDef(string name, Namespace ns)
@@ -40,23 +41,10 @@ namespace BranoMex.Oxygene.PERWAPI
 		public Namespace GetNamespace() { return ns; }
 	}
 
-	public class PEFile : Adapters.IOutputTarget
+	public class PEFile
 	{
 		private Guid moduleGuid = Guid.NewGuid();
 
 		public Guid GetModuleGuid() { return moduleGuid; }
-	}
-}
-
-namespace Adapters
-{
-	public class MethodNameHolder
-	{
-		public string MethodName;
-	}
-
-	public interface IOutputTarget
-	{
-		Guid GetModuleGuid();
 	}
 }

@@ -250,7 +250,7 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 			currentMethod = new DebugSymbols.MethodSymbols();
 			currentMethod.MethodToken = token;
 			currentMethod.ScopeNamespace = method.GetNamespace();
-			currentMethod.MethodName = ((Adapters.MethodNameHolder)method).MethodName;
+			currentMethod.MethodName = method.MethodName;
 			Methods.Add(currentMethod);
 		}
 	
@@ -337,7 +337,7 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 			}
 
 			if (currentNamespace != null && currentSourceFile != null) symbolWriter.CloseNamespace();
-			symbolWriter.WriteSymbolFile(((Adapters.IOutputTarget)this.peFile).GetModuleGuid());
+			symbolWriter.WriteSymbolFile(this.peFile.GetModuleGuid());
 		}
 	}
 } // end namespace
