@@ -226,7 +226,7 @@ namespace BranoMex.Oxygene.PERWAPI.MDB.Implementation
 
 		public BranoMex.Oxygene.PERWAPI.PDB.LocalVarSigType GetVarSigType()
 		{
-			return default(BranoMex.Oxygene.PERWAPI.PDB.LocalVarSigType);
+			return BranoMex.Oxygene.PERWAPI.PDB.LocalVarSigType.Signature;
 		}
 
 		public void AddSequencePoint(BranoMex.Oxygene.PERWAPI.SourceFile file, int offset, int line, int column, int endLine, int endColumn)
