@@ -128,13 +128,13 @@ namespace DebugSymbols
 		public ArrayList LocalVariables = new ArrayList();
 		public ArrayList SequencePoints = new ArrayList();
 
-		public void AddLocalVariable(string name, byte[] signature, int index, int length)
+		public void AddLocalVariable(string name, byte[] signature, int index, int endOffset)
 		{
 			var local = new LocalVariableInfo();
 			local.Name = name;
 			local.Signature = signature;
 			local.Index = index;
-			local.Length = length;
+			local.EndOffset = endOffset;
 			LocalVariables.Add(local);
 		}
 
@@ -155,7 +155,7 @@ namespace DebugSymbols
 	{
 		public string Name;
 		public byte[] Signature;
-		public int Index, Length;
+		public int Index, EndOffset;
 	}
 
 	public class SequencePointInfo
